@@ -1,0 +1,6 @@
+namespace DalriNex.EvoMini.Api.Managers.Signals
+{
+    public partial class AuthManager
+    {
+    }
+}
