@@ -5,7 +5,7 @@
  */
 using Microsoft.AspNetCore.Http;
 using DalriNex.EvoMini.Api.Managers;
-using DalriNex.EvoMini.Context.DataDefs.Grant;
+using static DalriNex.EvoMini.Context.DataDefs.Grant;
 
 namespace DalriNex.EvoMini.Filters
 {

@@ -99,7 +99,7 @@ namespace DalriNex.EvoMini.Api.Managers
         /// </summary>
         protected virtual string _tokenHashSalt => _config.GetSection("EvoMini").GetSection("Auth").GetSection("JwtSettings").GetValue<string>("TokenHashSalt") ?? throw new JobException("TokenHashSalt not found in configuration", JobException.TypeError.ConfigurationException);
         protected virtual string _jwtIssuer => _config.GetSection("EvoMini").GetSection("Auth")["JwtSettings:Issuer"] ?? throw new JobException("JwtSettings:Issuer not found in configuration", JobException.TypeError.ConfigurationException);
-        protected virtual string _jwtAudience => _config.GetSection("EvoMini").GetSection("Auth")["JwtSettings:Audience"] ?? throw new JobException("JwtSettings:Issuer not found in configuration", JobException.TypeError.ConfigurationException);
+        protected virtual string _jwtAudience => _config.GetSection("EvoMini").GetSection("Auth")["JwtSettings:Audience"] ?? throw new JobException("JwtSettings:Audience not found in configuration", JobException.TypeError.ConfigurationException);
         protected virtual string _jwtSecret => _config.GetSection("EvoMini").GetSection("Auth")["JwtSettings:Secret"] ?? throw new JobException("JwtSettings:Secret not found in configuration", JobException.TypeError.ConfigurationException);
 
         /// <summary>

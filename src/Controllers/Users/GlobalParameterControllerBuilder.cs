@@ -2,7 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.OpenApi.Any;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DalriNex.EvoMini.Api.ExceptionHandler;
+using static DalriNex.EvoMini.Api.ExceptionHandler;
 using DalriNex.EvoMini.Api.Managers;
 using DalriNex.EvoMini.Context.DataDefs;
 using DalriNex.EvoMini.Context.Technical;

@@ -7,14 +7,11 @@
 using Microsoft.AspNetCore.Mvc;
 using DalriNex.EvoMini.Api.Managers;
 using DalriNex.EvoMini.Context.DataDefs;
-using DalriNex.EvoMini.Context.DataDefs.SystemObject.Grant;
-using DalriNex.EvoMini.Context.DataDefs.SystemObject.Grant;
 using DalriNex.EvoMini.Context.Users;
 using DalriNex.EvoMini.Filters;
 using DalriNex.EvoMini.JobCode.Dependancies;
 using DalriNex.EvoMini.JobCode.Managers.User;
 using DalriNex.EvoMini.JobCode.Models;
-using DalriNex.EvoMini.JobCode.Models.Logistic;
 using DalriNex.EvoMini.JobCode.Models.MetaData;
 using DalriNex.EvoMini.JobCode.Models.Users;
 using DalriNex.EvoMini.JobCode.Models.Users.Grant;

@@ -9,12 +9,13 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.OpenApi.Any;
 using Newtonsoft.Json.Linq;
-using DalriNex.EvoMini.Api.ExceptionHandler;
+using static DalriNex.EvoMini.Api.ExceptionHandler;
 using DalriNex.EvoMini.Api.Managers;
 using DalriNex.EvoMini.JobCode.Managers.User;
 using DalriNex.EvoMini.JobCode.Models;
 using DalriNex.EvoMini.JobCode.Models.Users.User;
 using DalriNex.EvoMini.JobCode.Models.Users.User.Me;
+using Update = DalriNex.EvoMini.JobCode.Models.Users.User.Me.Update;
 
 namespace DalriNex.EvoMini.Controllers.Users
 {

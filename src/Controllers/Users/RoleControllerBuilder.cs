@@ -7,7 +7,7 @@
  * group requires an authenticated caller and Roles_Read, and the create, update and delete
  * endpoints add their own grant filter on top.
  */
-using DalriNex.EvoMini.Api.ExceptionHandler;
+using static DalriNex.EvoMini.Api.ExceptionHandler;
 using DalriNex.EvoMini.Api.Managers;
 using DalriNex.EvoMini.Context.DataDefs;
 using DalriNex.EvoMini.Filters;

@@ -24,6 +24,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OpenApi.Any;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using User = DalriNex.EvoMini.JobCode.Models.Users.User;
+using Role = DalriNex.EvoMini.JobCode.Models.Users.Role;
 
 namespace DalriNex.EvoMini.Controllers.Users;
 
@@ -269,6 +271,7 @@ public static class UserControllerBuilder
                     [FromServices] UsersManager userManager,
                     [FromRoute] long id,
                     [FromForm] List<string> roles) => { userManager.UpdateUserRoles(id, roles, contextManager.LoggedUserId!.Value); })
+            .DisableAntiforgery()
             .WithOpenApi(opt =>
             {
                 // The roles are bound from form fields rather than JSON, unlike the other bodies

@@ -1,6 +1,0 @@
-namespace DalriNex.EvoMini.Api.Managers.Signals
-{
-    public partial class AuthManager
-    {
-    }
-}
