@@ -24,6 +24,8 @@ builder.Services.AddScoped<SignalDispatcher>();
 builder.Services.AddScoped<AuthManager>();
 builder.Services.AddScoped<ContextManager>();
 builder.Services.AddScoped<UsersManager>();
+builder.Services.AddScoped<RolesManager>();
+builder.Services.AddScoped<GrantsManager>();
 
 builder.Services.AddAuthentication().AddJwtBearer(o => o.TokenValidationParameters = new TokenValidationParameters
 {
@@ -39,7 +41,7 @@ builder.Services.AddProblemDetails();
 builder.Services.AddValidation();
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
 builder.Services.AddEndpointsApiExplorer();
-builder.Services.AddSwaggerGen();
+builder.Services.AddSwaggerGen(o => o.CustomSchemaIds(t => t.FullName));
 
 var app = builder.Build();
 
@@ -56,5 +58,7 @@ app.UseAuthentication();
 app.UseAuthorization();
 
 app.UseEvoMini_MapAuthController();
+app.UseEvoMini_MapRoleController();
+app.UseEvoMini_MapGrantController();
 
 app.Run();

@@ -3,6 +3,10 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using DalriNex.EvoMini.Context;
+using DalriNex.EvoMini.Context.Users;
+using DalriNex.Security;
 
 namespace Security.Tests;
 
@@ -47,5 +51,24 @@ public class SecurityFactory : WebApplicationFactory<Program>
         var tokens = await LoginAsync(identifier, password);
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokens.GetProperty("AccessToken").GetString());
         return client;
+    }
+
+    /// <summary>
+    /// Adds, through the program's own EvoDbContext and IHash, a user of password Password1
+    /// holding a role of its own (its identifier in upper case) at this level with these grants.
+    /// </summary>
+    public long AddUser(string identifier, int level, params string[] grants)
+    {
+        using var scope = Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<EvoDbContext>();
+        var (hash, salt) = scope.ServiceProvider.GetRequiredService<IHash>().Hash("Password1");
+        var user = new User
+        {
+            Identifier = identifier, Email = $"{identifier}@test.fr", PasswordHash = hash, PasswordSalt = salt, CanLogIn = true,
+            Roles = [new Role { Code = identifier.ToUpper(), Level = level, Grants = db.Grants.Where(g => grants.Contains(g.Code)).ToList() }]
+        };
+        db.Users.Add(user);
+        db.SaveChanges();
+        return user.Id;
     }
 }

@@ -3,7 +3,7 @@
  * search text of the query string; and the paging metadata written back as a response header.
  */
 using DalriNex.EvoMini.JobCode;
-using DalriNex.EvoMini.JobCode.Dependancies.QueryableEx;
+using static DalriNex.EvoMini.JobCode.Dependancies.QueryableEx;
 using DalriNex.EvoMini.JobCode.Models.MetaData;
 using Newtonsoft.Json;
 

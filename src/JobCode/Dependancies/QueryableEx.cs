@@ -1,15 +1,23 @@
 /*
- * The helpers lists use: ordering by a property named at run time, and paging that records the
- * total count on the Pagination.
+ * What lists use: the search text of the request, ordering by a property named at run time, and
+ * paging that records the total count on the Pagination.
  */
 using System.Linq.Expressions;
 using System.Reflection;
 using DalriNex.EvoMini.JobCode.Models.MetaData;
 
-namespace DalriNex.EvoMini.JobCode.Dependancies.QueryableEx;
+namespace DalriNex.EvoMini.JobCode.Dependancies;
 
-public static class QueryableExtensions
+public static class QueryableEx
 {
+    /// <summary>
+    /// The text that a list is filtered with (query string "search"); null when none was given.
+    /// </summary>
+    public class SearchQuery
+    {
+        public string? Search { get; set; }
+    }
+
     /// <summary>
     /// Orders by the property named orderBy (any case), descending when order is "desc". No
     /// orderBy leaves the order as it is; an unknown property or order is an InvalidArgument.

@@ -1,0 +1,16 @@
+/*
+ * What the /grants routes give.
+ */
+namespace DalriNex.EvoMini.JobCode.Models.Users.Grant;
+
+public class Detail
+{
+    public string Code { get; set; } = "";
+
+    public static CodeList DummyGrantList => new() { Codes = ["Users_Read", "Roles_Read"] };
+
+    public class CodeList
+    {
+        public List<string> Codes { get; set; } = [];
+    }
+}
