@@ -26,6 +26,7 @@ builder.Services.AddScoped<ContextManager>();
 builder.Services.AddScoped<UsersManager>();
 builder.Services.AddScoped<RolesManager>();
 builder.Services.AddScoped<GrantsManager>();
+builder.Services.AddScoped<MeManager>();
 
 builder.Services.AddAuthentication().AddJwtBearer(o => o.TokenValidationParameters = new TokenValidationParameters
 {
@@ -60,5 +61,8 @@ app.UseAuthorization();
 app.UseEvoMini_MapAuthController();
 app.UseEvoMini_MapRoleController();
 app.UseEvoMini_MapGrantController();
+app.UseEvoMini_MapUserController();
+app.UseEvoMini_MapResetPassword();
+app.UseEvoMini_MapMeController();
 
 app.Run();

@@ -154,7 +154,7 @@ public class RoleTests : IClassFixture<SecurityFactory>
 
         var response = await holder.GetAsync("/grants?search=Roles&orderby=Code&order=desc");
 
-        Assert.Equal(["Roles_Read", "Roles_Create"], await response.Content.ReadFromJsonAsync<string[]>());
+        Assert.Equal(["Roles_Read", "Roles_Create"], (await response.Content.ReadFromJsonAsync<string[]>())!);
         Assert.Equal(2, JsonDocument.Parse(response.Headers.GetValues("X-Pagination").Single()).RootElement.GetProperty("TotalCount").GetInt32());
     }
 

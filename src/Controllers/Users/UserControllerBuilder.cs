@@ -14,7 +14,7 @@ using DalriNex.EvoMini.Api.Managers;
 using DalriNex.EvoMini.Context.DataDefs;
 using DalriNex.EvoMini.Filters;
 using DalriNex.EvoMini.JobCode;
-using DalriNex.EvoMini.JobCode.Dependancies.QueryableEx;
+using static DalriNex.EvoMini.JobCode.Dependancies.QueryableEx;
 using DalriNex.EvoMini.JobCode.Managers.User;
 using DalriNex.EvoMini.JobCode.Models;
 using DalriNex.EvoMini.JobCode.Models.Users;
@@ -270,7 +270,7 @@ public static class UserControllerBuilder
         routes.MapPut("/roles/", ([FromServices] ContextManager contextManager,
                     [FromServices] UsersManager userManager,
                     [FromRoute] long id,
-                    [FromForm] List<string> roles) => { userManager.UpdateUserRoles(id, roles, contextManager.LoggedUserId!.Value); })
+                    [FromForm] Microsoft.Extensions.Primitives.StringValues roles) => { userManager.UpdateUserRoles(id, roles, contextManager.LoggedUserId!.Value); })
             .DisableAntiforgery()
             .WithOpenApi(opt =>
             {
