@@ -10,6 +10,7 @@ using DalriNex.EvoMini.Api.Managers;
 using DalriNex.EvoMini.Context;
 using DalriNex.EvoMini.Controllers.Users;
 using DalriNex.EvoMini.JobCode.Dependancies.Signals;
+using DalriNex.EvoMini.JobCode.Managers.Technical;
 using DalriNex.EvoMini.JobCode.Managers.User;
 using DalriNex.Security;
 
@@ -27,6 +28,7 @@ builder.Services.AddScoped<UsersManager>();
 builder.Services.AddScoped<RolesManager>();
 builder.Services.AddScoped<GrantsManager>();
 builder.Services.AddScoped<MeManager>();
+builder.Services.AddScoped<GlobalParameterManager>();
 
 builder.Services.AddAuthentication().AddJwtBearer(o => o.TokenValidationParameters = new TokenValidationParameters
 {
@@ -64,5 +66,6 @@ app.UseEvoMini_MapGrantController();
 app.UseEvoMini_MapUserController();
 app.UseEvoMini_MapResetPassword();
 app.UseEvoMini_MapMeController();
+app.UseEvoMini_MapGlobalParameterController();
 
 app.Run();
