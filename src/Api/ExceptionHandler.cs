@@ -54,6 +54,7 @@ public sealed class ExceptionHandler : IExceptionHandler
                   JobException.TypeError.InvalidPermission =>  StatusCodes.Status400BadRequest,
                   JobException.TypeError.InvalidArgument or JobException.TypeError.ID_IN_PATH_AND_IN_DATA =>  StatusCodes.Status400BadRequest,
                   JobException.TypeError.SessionExpired =>  StatusCodes.Status401Unauthorized,
+                  JobException.TypeError.AccessDenied =>  StatusCodes.Status401Unauthorized,
                 JobException.TypeError.AutenticationFailed  =>  StatusCodes.Status403Forbidden,
                   JobException.TypeError.Forbideen =>  StatusCodes.Status403Forbidden,                
                   JobException.TypeError.NotFound =>  StatusCodes.Status404NotFound,                                  

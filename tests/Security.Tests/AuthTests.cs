@@ -81,6 +81,17 @@ public class AuthTests : IClassFixture<SecurityFactory>
     }
 
     [Fact]
+    public async Task Logout_LeavesTheAccessTokenUnauthorized()
+    {
+        var client = _factory.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token(await _factory.LoginAsync(), "AccessToken"));
+
+        await client.PostAsync("/auth/logout", null);
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/me")).StatusCode);
+    }
+
+    [Fact]
     public async Task Revoke_RemovesTheRefreshToken()
     {
         var pair = await _factory.LoginAsync();

@@ -24,7 +24,7 @@ public class ContextManager
 
     /// <summary>
     /// The id EvoAuthorizeFilter stored for this request, else the one of the bearer token; null
-    /// when there is none.
+    /// when there is none, AccessDenied when AuthManager no longer knows it.
     /// </summary>
     public long? LoggedUserId
     {
@@ -33,7 +33,8 @@ public class ContextManager
             if (_httpContext.Items["LoggedUserId"] is long id)
                 return id;
             string? token = _httpContext.Request.Headers.Authorization.FirstOrDefault()?.Split(" ").LastOrDefault();
-            return string.IsNullOrWhiteSpace(token) ? null : _authManager.ValidateAccessTokenAndGetGrantsAndUserId(token).Item2;
+            return string.IsNullOrWhiteSpace(token) ? null : _authManager.ValidateAccessTokenAndGetGrantsAndUserId(token).Item2
+                ?? throw new JobException("Access token unknown", JobException.TypeError.AccessDenied);
         }
     }
 
