@@ -54,6 +54,9 @@ public class AuthTests : IClassFixture<SecurityFactory>
         Assert.Equal(HttpStatusCode.OK, renewed.StatusCode);
         var newPair = await renewed.Content.ReadFromJsonAsync<JsonElement>();
         Assert.NotEqual(Token(pair, "RefreshToken"), Token(newPair, "RefreshToken"));
+        var client = _factory.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token(newPair, "AccessToken"));
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/me")).StatusCode);
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await RefreshAsync(Token(pair, "RefreshToken"))).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await RefreshAsync(Token(newPair, "RefreshToken"))).StatusCode);

@@ -71,7 +71,8 @@ public class ResetPasswordTests : IClassFixture<SecurityFactory>
         Expire("late");
         var client = _factory.CreateClient();
 
-        Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsJsonAsync("/reset-password/request", "nobody@test.fr")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/reset-password/request", "nobody@test.fr")).StatusCode);
+        Assert.DoesNotContain(Directory.GetFiles(Path.Combine(_factory.Folder, "mails"), "*.eml"), m => File.ReadAllText(m).Contains("nobody@test.fr"));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/reset-password/token?token=ABCDEF")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync($"/reset-password/token?token={token}")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await ResetAsync(token, "NewPassw0rd")).StatusCode);

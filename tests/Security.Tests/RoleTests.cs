@@ -147,6 +147,22 @@ public class RoleTests : IClassFixture<SecurityFactory>
     }
 
     [Fact]
+    public async Task DeletedRoles_GiveNoGrantsToARenewedPair()
+    {
+        var admin = await _factory.ClientAsync();
+        _factory.AddUser("renewer", 3, "Users_Read");
+        var tokens = await _factory.LoginAsync("renewer", "Password1");
+        await admin.DeleteAsync("/roles/RENEWER");
+
+        var renewed = await _factory.CreateClient().PostAsJsonAsync("/auth/refresh", tokens.GetProperty("RefreshToken").GetString());
+        string? access = (await renewed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("AccessToken").GetString();
+        var renewer = _factory.CreateClient();
+        renewer.DefaultRequestHeaders.Authorization = new("Bearer", access);
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await renewer.GetAsync("/users")).StatusCode);
+    }
+
+    [Fact]
     public async Task ListGrants_GivesTheCallersMatchingGrants()
     {
         _factory.AddUser("holder", 2, "Roles_Read", "Roles_Create", "Users_Read");

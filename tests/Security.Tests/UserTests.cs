@@ -163,6 +163,20 @@ public class UserTests : IClassFixture<SecurityFactory>
     }
 
     [Fact]
+    public async Task Swagger_DescribesTheBodiesTheListsGive()
+    {
+        var document = await _factory.CreateClient().GetFromJsonAsync<JsonElement>("/swagger/v1/swagger.json");
+        JsonElement Schema(string path) => document.GetProperty("paths").GetProperty(path).GetProperty("get").GetProperty("responses")
+            .GetProperty("200").GetProperty("content").GetProperty("application/json").GetProperty("schema");
+
+        string grants = Schema("/me/grants").GetProperty("$ref").GetString()!.Split('/').Last();
+        Assert.True(document.GetProperty("components").GetProperty("schemas").GetProperty(grants).GetProperty("properties").TryGetProperty("Grants", out _));
+        Assert.EndsWith("Role.Detail", Schema("/me/roles").GetProperty("items").GetProperty("$ref").GetString());
+        Assert.EndsWith("Role.Detail", Schema("/users/{id}/roles").GetProperty("items").GetProperty("$ref").GetString());
+        Assert.EndsWith("User.Detail", Schema("/users").GetProperty("items").GetProperty("$ref").GetString());
+    }
+
+    [Fact]
     public async Task Guards_NeedATokenAndTheGrants()
     {
         _factory.AddUser("plain", 3);

@@ -176,7 +176,7 @@ namespace DalriNex.EvoMini.Api.Managers
             // Both tokens are signed with HMAC-SHA512. The refresh token uses the secret, issuer
             // and audience each suffixed with _REFRESH, so neither token validates where the other
             // is expected. Its only claim is a random number, which makes refresh tokens vary
-            // between pairs.
+            // between pairs; the access token's jti does the same for access tokens.
             JwtSecurityTokenHandler tokenHandler = new JwtSecurityTokenHandler();
 
             // Create access token
@@ -185,6 +185,7 @@ namespace DalriNex.EvoMini.Api.Managers
                 {
                     Subject = new ClaimsIdentity(new List<Claim> {
                         new(ClaimUserId, _hash.Hash(user.Id.ToString(), _userIdSalt).Item1),
+                        new(JwtRegisteredClaimNames.Jti, Guid.NewGuid().ToString()),
                     }),
                     Expires = expiresAt,
                     Issuer = _jwtIssuer,
@@ -230,12 +231,12 @@ namespace DalriNex.EvoMini.Api.Managers
             _cache.Set(_cacheKeyPrefixAccess + tokenHashed.Item1, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new AccessCacheEntry
             {
                 UserTokenId = userToken.Id.ToString(),
-                Grants = user.Roles.SelectMany(r => r.Grants.Select(b => b.Code)).Distinct().ToArray(),
+                Grants = user.Roles.Where(r => !r.Deleted).SelectMany(r => r.Grants.Select(b => b.Code)).Distinct().ToArray(),
                 UserId = user.Id
             })), new DistributedCacheEntryOptions().SetAbsoluteExpiration(expiresAt));
-            // The access entry above takes grants from all of user.Roles, with duplicates removed,
-            // so Roles and their Grants must already be loaded. The refresh key holds only the row
-            // id. Each key expires together with its own token.
+            // The access entry above takes grants from user.Roles not flagged Deleted, with
+            // duplicates removed, so Roles and their Grants must already be loaded. The refresh key
+            // holds only the row id. Each key expires together with its own token.
             _cache.Set(_cacheKeyPrefixRefresh + refreshTokenHashed.Item1, Encoding.UTF8.GetBytes(userToken.Id.ToString()), new DistributedCacheEntryOptions().SetAbsoluteExpiration(refreshExpiresAt));
 
             return (token, refreshToken, expiresAt);

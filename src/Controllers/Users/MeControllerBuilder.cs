@@ -50,7 +50,7 @@ namespace DalriNex.EvoMini.Controllers.Users
             // Each role is converted to the role Detail DTO, so internal role objects are not
             // serialized directly.
             opt.MapGet("/roles", ([FromServices] ContextManager contextManager, [FromServices] MeManager meManager) => meManager.FetchMyRoles(contextManager.LoggedUserId.Value).Select(r => r.ToDTO<JobCode.Models.Users.Role.Detail>()))
-                .Produces<Detail>(StatusCodes.Status200OK)
+                .Produces<List<JobCode.Models.Users.Role.Detail>>(StatusCodes.Status200OK)
                 .Produces<Error>(StatusCodes.Status404NotFound)
                 .WithOpenApi(opt => {
                     opt.Summary = "Get connected user's roles";
@@ -62,12 +62,12 @@ namespace DalriNex.EvoMini.Controllers.Users
             // Each grant is reduced to its Code, and the codes are wrapped in an anonymous object
             // so the body is an object with a single Grants list, not a bare array.
             opt.MapGet("/grants", ([FromServices] ContextManager contextManager, [FromServices] MeManager meManager) => new { Grants = meManager.FetchMyGrants(contextManager.LoggedUserId.Value).Select(g => g.ToDTO<JobCode.Models.Users.Grant.Detail>()).Select(g => g.Code) })
-                .Produces<Detail>(StatusCodes.Status200OK)
+                .Produces<JobCode.Models.Users.Grant.Detail.GrantList>(StatusCodes.Status200OK)
                 .Produces<Error>(StatusCodes.Status404NotFound)
                 .WithOpenApi(opt => {
                     opt.Summary = "Get connected user's grants";
                     opt.Responses["200"].Description = "Returns the user's own grants";
-                    opt.Responses["200"].Content["application/json"].Example = new OpenApiString(JObject.FromObject(JobCode.Models.Users.Grant.Detail.DummyGrantList).ToString());
+                    opt.Responses["200"].Content["application/json"].Example = new OpenApiString(JObject.FromObject(new JobCode.Models.Users.Grant.Detail.GrantList { Grants = JobCode.Models.Users.Grant.Detail.DummyGrantList.Codes }).ToString());
                     opt.Responses["404"].Description = "Returns 404 error when the requested user are not found";
                     return opt;
                 });

@@ -160,7 +160,7 @@ public static class UserControllerBuilder
                     new OpenApiString(JArray.FromObject(User.Detail.DummyUserList).ToString());
                 return opt;
             })
-            .Produces<User.Detail>();
+            .Produces<List<User.Detail>>();
 
         //GET /users/{id}/roles
         group.MapGet("/{id:long}/roles",
@@ -186,7 +186,7 @@ public static class UserControllerBuilder
             })
             .Produces<Api.ExceptionHandler.Error>(403)
             .Produces<Api.ExceptionHandler.Error>(404)
-            .Produces<Role.Detail>();
+            .Produces<List<Role.Detail>>();
         
         // This nested group gathers the update endpoints under /users/{id}. They inherit the
         // authorization requirement and the Users_Read filter from the parent and add
@@ -343,12 +343,9 @@ public static class UserControllerBuilder
                 opt.RequestBody.Content["application/json"].Example =
                     new OpenApiString("toto@test.fr");
 
-                opt.Responses["404"].Description =
-                    $"Returns 404 error when the requested user are not found";
                 return opt;
             })
-            .Produces(204)
-            .Produces<Api.ExceptionHandler.Error>(404);
+            .Produces(204);
         
         //GET /reset-password/token
         group.MapGet("/token",

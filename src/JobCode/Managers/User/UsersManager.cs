@@ -127,12 +127,14 @@ public class UsersManager
 
     /// <summary>
     /// Makes a random token for the user of this email, keeps its hash and expiry, and mails the
-    /// token to that address.
+    /// token to that address. An email of no user does nothing, so the answer is the same and
+    /// tells no one which emails are registered.
     /// </summary>
     public virtual async Task RequestResetPasswordToken(string email)
     {
-        var user = _dbContext.Users.FirstOrDefault(u => u.Email == email && !u.Deleted)
-            ?? throw new JobException($"User {email} not found", JobException.TypeError.NotFound);
+        var user = _dbContext.Users.FirstOrDefault(u => u.Email == email && !u.Deleted);
+        if (user == null)
+            return;
         string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         user.ResetPasswordTokenHash = _HashResetToken(token);
         user.ResetPasswordTokenExpiresAt = DateTime.UtcNow.AddMinutes(_config.GetValue<double>("EvoMini:ResetPassword:ExpirationInMinutes"));

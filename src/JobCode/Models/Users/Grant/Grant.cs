@@ -13,4 +13,12 @@ public class Detail
     {
         public List<string> Codes { get; set; } = [];
     }
+
+    /// <summary>
+    /// What GET /me/grants gives: the caller's grant codes.
+    /// </summary>
+    public class GrantList
+    {
+        public List<string> Grants { get; set; } = [];
+    }
 }
