@@ -24,9 +24,9 @@ public static class GlobalParameterControllerBuilder
 			.RequireAuthorization();
 
 
-		globalParameterApp.MapGet("/{code}/value", ([FromServices] ContextManager contextManager, [FromServices] GlobalParameterManager globalParamterManager, [FromRoute] string code) =>
+		globalParameterApp.MapGet("/{code}/value", ([FromServices] ContextManager contextManager, [FromServices] GlobalParameterManager globalParameterManager, [FromRoute] string code) =>
 		{
-			return globalParamterManager.GetGlobalParameterValue(code);
+			return globalParameterManager.GetGlobalParameterValue(code);
 		})
 			.Produces<string>(200)
 			.Produces<Error>(404)
@@ -40,7 +40,7 @@ public static class GlobalParameterControllerBuilder
 
 
 		globalParameterApp.MapGet("/{code}",
-			([FromServices] ContextManager contextManager, [FromServices] GlobalParameterManager globalParamterManager, [FromRoute] string code) => globalParamterManager.FetchGlobalParameter(code, contextManager.LoggedUserId!.Value).ToDTO<Detail>())
+			([FromServices] ContextManager contextManager, [FromServices] GlobalParameterManager globalParameterManager, [FromRoute] string code) => globalParameterManager.FetchGlobalParameter(code, contextManager.LoggedUserId!.Value).ToDTO<Detail>())
 			.AddEndpointFilter(new EvoAuthorizeFilter(GlobalParameters_Read))
 			.Produces<Detail>(200)
 			.Produces<Error>(403)
@@ -57,7 +57,7 @@ public static class GlobalParameterControllerBuilder
 
 
 		globalParameterApp.MapGet("/",
-			([FromServices] ContextManager contextManager, [FromServices] GlobalParameterManager globalParamterManager) => globalParamterManager.FetchAllGlobalParameters(contextManager.LoggedUserId!.Value).Select(gp => gp.ToDTO<Detail>()))
+			([FromServices] ContextManager contextManager, [FromServices] GlobalParameterManager globalParameterManager) => globalParameterManager.FetchAllGlobalParameters(contextManager.LoggedUserId!.Value).Select(gp => gp.ToDTO<Detail>()))
 			.AddEndpointFilter(new EvoAuthorizeFilter(GlobalParameters_Read))
 			.Produces<List<Detail>>(200)
 			.WithOpenApi(opt =>
@@ -69,16 +69,16 @@ public static class GlobalParameterControllerBuilder
 			});
 
 
-		RouteGroupBuilder idUserApp = globalParameterApp.MapGroup("/{code}");
+		RouteGroupBuilder globalParameterCodeApp = globalParameterApp.MapGroup("/{code}");
 
 
-		idUserApp.MapPut("/value", ([FromServices] ContextManager contextManager, [FromServices] GlobalParameterManager globalParamterManager, [FromRoute] string code, [FromBody] Set data) =>
+		globalParameterCodeApp.MapPut("/value", ([FromServices] ContextManager contextManager, [FromServices] GlobalParameterManager globalParameterManager, [FromRoute] string code, [FromBody] Set data) =>
 		{
 			if (code != data.Code)
 			{
 				throw new JobException("Code in path and in body are different", JobException.TypeError.InvalidArgument);
 			}
-			globalParamterManager.SetGlobalParameterValue(code, data, contextManager.LoggedUserId!.Value);
+			globalParameterManager.SetGlobalParameterValue(code, data, contextManager.LoggedUserId!.Value);
 		})
 			.AddEndpointFilter(new EvoAuthorizeFilter(GlobalParameters_Set))
 			.Produces(204)
@@ -97,9 +97,9 @@ public static class GlobalParameterControllerBuilder
 			});
 
 
-		idUserApp.MapDelete("/", ([FromServices] ContextManager contextManager, [FromServices] GlobalParameterManager globalParamterManager, [FromRoute] string code) =>
+		globalParameterCodeApp.MapDelete("/", ([FromServices] ContextManager contextManager, [FromServices] GlobalParameterManager globalParameterManager, [FromRoute] string code) =>
 		{
-			globalParamterManager.DeleteGlobalParameter(code, contextManager.LoggedUserId!.Value);
+			globalParameterManager.DeleteGlobalParameter(code, contextManager.LoggedUserId!.Value);
 		})
 			.AddEndpointFilter(new EvoAuthorizeFilter(GlobalParameters_Delete))
 			.Produces(204)

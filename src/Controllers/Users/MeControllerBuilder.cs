@@ -31,8 +31,8 @@ namespace DalriNex.EvoMini.Controllers.Users
             // RequireAuthorization on the group means only authenticated requests reach these
             // handlers, and the handlers call LoggedUserId.Value on that basis, since the user id
             // never comes from the route or body.
-            var opt = app.MapGroup("/me").RequireAuthorization().WithTags("User self management");
-            opt.MapGet("/", ([FromServices] ContextManager contextManager, [FromServices] MeManager meManager) => meManager.FetchMe(contextManager.LoggedUserId.Value).ToDTO<Detail>())
+            var group = app.MapGroup("/me").RequireAuthorization().WithTags("User self management");
+            group.MapGet("/", ([FromServices] ContextManager contextManager, [FromServices] MeManager meManager) => meManager.FetchMe(contextManager.LoggedUserId.Value).ToDTO<Detail>())
                 .Produces<Detail>(StatusCodes.Status200OK)
                 .Produces<Error>(StatusCodes.Status404NotFound)
                 .WithOpenApi(opt => {
@@ -49,7 +49,7 @@ namespace DalriNex.EvoMini.Controllers.Users
                 });
             // Each role is converted to the role Detail DTO, so internal role objects are not
             // serialized directly.
-            opt.MapGet("/roles", ([FromServices] ContextManager contextManager, [FromServices] MeManager meManager) => meManager.FetchMyRoles(contextManager.LoggedUserId.Value).Select(r => r.ToDTO<JobCode.Models.Users.Role.Detail>()))
+            group.MapGet("/roles", ([FromServices] ContextManager contextManager, [FromServices] MeManager meManager) => meManager.FetchMyRoles(contextManager.LoggedUserId.Value).Select(r => r.ToDTO<JobCode.Models.Users.Role.Detail>()))
                 .Produces<List<JobCode.Models.Users.Role.Detail>>(StatusCodes.Status200OK)
                 .Produces<Error>(StatusCodes.Status404NotFound)
                 .WithOpenApi(opt => {
@@ -61,7 +61,7 @@ namespace DalriNex.EvoMini.Controllers.Users
                 });
             // Each grant is reduced to its Code, and the codes are wrapped in an anonymous object
             // so the body is an object with a single Grants list, not a bare array.
-            opt.MapGet("/grants", ([FromServices] ContextManager contextManager, [FromServices] MeManager meManager) => new { Grants = meManager.FetchMyGrants(contextManager.LoggedUserId.Value).Select(g => g.ToDTO<JobCode.Models.Users.Grant.Detail>()).Select(g => g.Code) })
+            group.MapGet("/grants", ([FromServices] ContextManager contextManager, [FromServices] MeManager meManager) => new { Grants = meManager.FetchMyGrants(contextManager.LoggedUserId.Value).Select(g => g.ToDTO<JobCode.Models.Users.Grant.Detail>()).Select(g => g.Code) })
                 .Produces<JobCode.Models.Users.Grant.Detail.GrantList>(StatusCodes.Status200OK)
                 .Produces<Error>(StatusCodes.Status404NotFound)
                 .WithOpenApi(opt => {
@@ -73,10 +73,10 @@ namespace DalriNex.EvoMini.Controllers.Users
                 });
             // Routes mapped on this nested group still get the outer group's authorization
             // requirement and tag.
-            opt = opt.MapGroup("/");
+            group = group.MapGroup("/");
             // The record to change is picked by the logged-in id, so the Update body cannot name
             // another user.
-            opt.MapPut("/", ([FromServices] ContextManager contextManager, [FromServices] MeManager meManager, [FromBody] Update data) => meManager.UpdateMe(data, contextManager.LoggedUserId.Value))
+            group.MapPut("/", ([FromServices] ContextManager contextManager, [FromServices] MeManager meManager, [FromBody] Update data) => meManager.UpdateMe(data, contextManager.LoggedUserId.Value))
                 .Produces<Detail>(StatusCodes.Status200OK)
                 .Produces<Error>(StatusCodes.Status404NotFound)
                 .WithOpenApi(opt => {
@@ -88,7 +88,7 @@ namespace DalriNex.EvoMini.Controllers.Users
                 });
             // The body binds to a plain string, so it must be a JSON string literal, not an object
             // holding a password field.
-            opt.MapPut("/password", ([FromServices] ContextManager contextManager, [FromServices] MeManager meManager, [FromBody] string password) => meManager.UpdateMyPassword(contextManager.LoggedUserId.Value, password))
+            group.MapPut("/password", ([FromServices] ContextManager contextManager, [FromServices] MeManager meManager, [FromBody] string password) => meManager.UpdateMyPassword(contextManager.LoggedUserId.Value, password))
                 .Produces(StatusCodes.Status204NoContent)
                 .Produces<Error>(StatusCodes.Status400BadRequest)
                 .Produces<Error>(StatusCodes.Status404NotFound)
