@@ -23,7 +23,6 @@ public sealed class ExceptionHandler : IExceptionHandler
         // The environment is resolved per call from the request's services, and it decides whether
         // stack traces are sent.
         var env = httpContext.RequestServices.GetRequiredService<IWebHostEnvironment>();
-        var _logger = httpContext.RequestServices.GetRequiredService<ILogger<ExceptionHandler>>();
 
         // The content type is set before any body is written, since headers cannot change once the
         // response has started.
@@ -31,10 +30,10 @@ public sealed class ExceptionHandler : IExceptionHandler
 
         // The status comes straight from the ApiException, while the message, inner message, stack
         // trace and ReturnData come from the JobException it wraps.
-        if ((exception as ApiException) != null)
+        if (exception is ApiException apiException)
         {
-            httpContext.Response.StatusCode = (exception as ApiException).StatusCode;
-            var jex=(exception as ApiException).JobException;
+            httpContext.Response.StatusCode = apiException.StatusCode;
+            var jex=apiException.JobException;
             await httpContext.Response.WriteAsync(
             JObject.FromObject(new Error(){Message=jex.Message,InnerMessage=jex.InnerException?.Message,
                 StackTrace=env.IsDevelopment()?jex.StackTrace:"",
@@ -44,9 +43,8 @@ public sealed class ExceptionHandler : IExceptionHandler
             cancellationToken); 
             
         }   
-        else if ((exception as JobException) != null)
+        else if (exception is JobException jex)
         {
-            var jex=(exception as JobException);
             // Example: a NotFound job error yields 404, AutenticationFailed and Forbideen both
             // yield 403, and any Type not listed falls to 500.
             httpContext.Response.StatusCode = jex.Type switch

@@ -15,11 +15,7 @@ namespace DalriNex.EvoMini.Filters
 
         public EvoAuthorizeFilter(params Def[] grants)
         {
-            List<string> grantsCode = new List<string>();
-
-            grantsCode.AddRange(grants.Select(g => g.Code));
-
-            _grantsCodes = grantsCode.ToArray();
+            _grantsCodes = grants.Select(g => g.Code).ToArray();
         }
 
         public async ValueTask<object> InvokeAsync(EndpointFilterInvocationContext context, EndpointFilterDelegate next)

@@ -15,7 +15,6 @@ using DalriNex.EvoMini.JobCode.Models;
 using DalriNex.EvoMini.JobCode.Models.MetaData;
 using DalriNex.EvoMini.JobCode.Models.Users;
 using DalriNex.EvoMini.JobCode.Models.Users.Grant;
-using DalriNex.EvoMini.JobCode.Models.Users.Grant;
 
 namespace DalriNex.EvoMini.Controllers.Users
 {

@@ -324,8 +324,6 @@ public static class UserControllerBuilder
         var group = app.MapGroup("/reset-password")
             .WithTags("Password recovery");
 
-        var configuration = app.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>();
-        
         //POST /reset-password/request
         group.MapPost("/request",
                 async ([FromServices] UsersManager userManager, 
